@@ -5,6 +5,7 @@
  * token count and cost.
  */
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Logging;
 using Tiny.AI.Security;
 using Tiny.AI.Services;
@@ -24,8 +25,11 @@ public class AiEditorController : ControllerBase
         _logger = logger;
     }
 
+    // An empty body binds to null instead of an automatic 400, so the role check still comes first
+    // and a missing body gets the same answer as blank HTML.
     [HttpPost("action")]
-    public async Task<IActionResult> Action([FromBody] AiEditorRequest req)
+    public async Task<IActionResult> Action(
+        [FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] AiEditorRequest? req)
     {
         // 1. Authorization first
         if (!EditorAuthorizationService.CanUseAi(User))

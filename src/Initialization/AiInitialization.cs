@@ -1,5 +1,6 @@
 /*
- * Registers the assistant's services with the CMS container after the shell UI module initializes.
+ * Registers the assistant's services, and the tiny_ai button in the default TinyMCE settings, with
+ * the CMS container after the shell UI module initializes.
  * Initialize and Uninitialize do nothing.
  */
 using EPiServer.Framework;
@@ -8,10 +9,13 @@ using EPiServer.ServiceLocation;
 
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using EPiServer.Cms.TinyMce.Core;
 
 using Tiny.AI.Options;
 using Tiny.AI.Security;
 using Tiny.AI.Services;
+using Tiny.AI.TinyMce;
 
 namespace Tiny.AI.Initialization;
 
@@ -36,6 +40,8 @@ public class AiInitialization : IConfigurableModule
                 // Missing keys keep their defaults.
                 configuration.GetSection("OpenAI").Bind(options);
             });
+
+        context.Services.AddTransient<IConfigureOptions<TinyMceConfiguration>, TinyAIConfiguration>();
     }
 
     public void Initialize(InitializationEngine context)

@@ -4,7 +4,8 @@
  * 429 or a network exception waits 2, 4 or 8 seconds and tries again, while any other error status
  * or exception ends the call at once. A success reads the first choice's text and the usage
  * counts, prices the tokens through CostCalculator and resets the breaker. Each failed outcome
- * records one breaker failure, except the 503 returned while the breaker is open.
+ * records one breaker failure, except the 503 returned while the breaker is open. The endpoint's
+ * address is the OpenAI:Endpoint setting.
  */
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -21,8 +22,6 @@ public sealed class OpenAiService : IOpenAiService
     private readonly OpenAiOptions _options;
     private readonly ILogger<OpenAiService> _logger;
     private readonly SimpleCircuitBreaker _breaker;
-
-    private const string Endpoint = "https://api.openai.com/v1/chat/completions";
 
     public OpenAiService(
         HttpClient http,
@@ -74,7 +73,7 @@ public sealed class OpenAiService : IOpenAiService
             try
             {
                 var response = await _http.PostAsync(
-                    Endpoint,
+                    _options.Endpoint,
                     new StringContent(
                         JsonSerializer.Serialize(body),
                         Encoding.UTF8,
