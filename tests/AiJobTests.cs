@@ -124,6 +124,33 @@ public class AiJobTests
     }
 
     [Fact]
+    public void CircuitBreaker_OpensWhenFiveEditorsFailAtOnce()
+    {
+        // Round after round, two editors' requests set off together and record three and two
+        // failures on a fresh breaker; none may be lost, so every round's breaker ends up open.
+        var breakers = Enumerable.Range(0, 100000).Select(_ => new SimpleCircuitBreaker()).ToArray();
+        var ready = 0;
+        Action editor(int failures) => () =>
+        {
+            for (var round = 0; round < breakers.Length; round++)
+            {
+                Interlocked.Increment(ref ready);
+                // A spin, so both set off at once; after a while it yields, so that one core gets
+                // through too.
+                for (var spins = 0; Volatile.Read(ref ready) < 2 * (round + 1); spins++)
+                    if (spins > 10000)
+                        Thread.Yield();
+                for (var i = 0; i < failures; i++)
+                    breakers[round].RecordFailure();
+            }
+        };
+        Task.WaitAll(
+            Task.Factory.StartNew(editor(3), TaskCreationOptions.LongRunning),
+            Task.Factory.StartNew(editor(2), TaskCreationOptions.LongRunning));
+        Assert.Equal(0, breakers.Count(breaker => !breaker.IsOpen));
+    }
+
+    [Fact]
     public async Task EditorButton_IsInTheDefaultSettingsAndItsScriptIsServed()
     {
         using var host = new AiHost(_ => AiHost.Completion("ok", 1));

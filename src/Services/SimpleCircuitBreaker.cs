@@ -1,6 +1,6 @@
 /*
  * Counts failures and blocks calls for two minutes on the fifth. It is registered as a singleton,
- * so all requests share one count.
+ * so all requests share one count, and a lock keeps their concurrent updates from being lost.
  */
 namespace Tiny.AI.Services;
 
@@ -8,6 +8,7 @@ public class SimpleCircuitBreaker
 {
     private int _failureCount;
     private DateTime _blockedUntil = DateTime.MinValue;
+    private readonly object _lock = new();
 
     private const int MaxFailures = 5;
     private static readonly TimeSpan BreakDuration = TimeSpan.FromMinutes(2);
@@ -16,20 +17,26 @@ public class SimpleCircuitBreaker
 
     public void RecordFailure()
     {
-        _failureCount++;
-
-        // The count restarts when a block begins, so five more failures are needed after it
-        // expires. A success at any point clears both.
-        if (_failureCount >= MaxFailures)
+        lock (_lock)
         {
-            _blockedUntil = DateTime.UtcNow.Add(BreakDuration);
-            _failureCount = 0;
+            _failureCount++;
+
+            // The count restarts when a block begins, so five more failures are needed after it
+            // expires. A success at any point clears both.
+            if (_failureCount >= MaxFailures)
+            {
+                _blockedUntil = DateTime.UtcNow.Add(BreakDuration);
+                _failureCount = 0;
+            }
         }
     }
 
     public void Reset()
     {
-        _failureCount = 0;
-        _blockedUntil = DateTime.MinValue;
+        lock (_lock)
+        {
+            _failureCount = 0;
+            _blockedUntil = DateTime.MinValue;
+        }
     }
 }
